@@ -6,6 +6,7 @@ using Newtonsoft.Json.Linq;
 using RalvaVio.Automation.Library.HxDriverLib;
 using TeltaVio.Exceptions;
 using RalvaVio.Automation.Service.Interface;
+using Utility;
 
 namespace RalvaVio.Automation.Service.Instruction
 {
@@ -65,6 +66,7 @@ namespace RalvaVio.Automation.Service.Instruction
 
             // Passes tIns by reference, so the protocol may replace the caller's reference.
             insProtocol.AsyncTask(ref tIns, new OnTaskFinishDelegate(OnTaskFinish), new OnTaskAbortDelegate(OnTaskAbort));
+            t_Instrction = tIns;
         }
 
         public void Add(QueryInstruction qIns)
@@ -80,7 +82,6 @@ namespace RalvaVio.Automation.Service.Instruction
         /// </summary>
         public void Add(TroubleshootInstruction tsIns)
         {
-            // t_Instrction is never assigned in this class, so this branch always applies here.
             if(t_Instrction == null)
             {
                 LogConstant.logger.Print("没有前置错误可以处理");

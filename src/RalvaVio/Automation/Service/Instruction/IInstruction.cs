@@ -1,0 +1,6 @@
+namespace RalvaVio.Automation.Service.Instruction
+{
+    public interface IInstruction
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace RalvaVio.Automation.Service.Interface
+{
+    public interface IProtocolArgs
+    {
+    }
+}
