@@ -69,12 +69,14 @@ namespace RalvaVio.Tests
         }
 
         [Fact]
-        public void IdleConnection_IsClosedAfterTheTimeout()
+        public async Task IdleConnections_AreAllClosedAfterTheTimeout()
         {
             MessageSection section = (MessageSection)ConfigurationManager.GetSection("messages");
-            using (Client client = new Client((section.Heartbeat.Timeout + 10) * 1000))
+            using (Client first = new Client((section.Heartbeat.Timeout + 10) * 1000))
+            using (Client second = new Client((section.Heartbeat.Timeout + 10) * 1000))
             {
-                Assert.Null(client.ReadLine());
+                DateTime[] closed = await Task.WhenAll(Task.Run(first.Closed), Task.Run(second.Closed));
+                Assert.True(Math.Abs((closed[0] - closed[1]).TotalSeconds) < 2.5);
             }
         }
 
@@ -111,6 +113,9 @@ namespace RalvaVio.Tests
                 client.Send(Move("sideways", "Sideways", 200));
                 client.Expect("sideways", HxMessage.METHOD_STATUS_ACK);
                 Assert.Contains("Sideways", (string)client.Expect("sideways", HxMessage.METHOD_STATUS_FAILED)["error_text"]);
+                client.Send(new { message_id = "mismatch", message_type = 1, method = "OnConnected" });
+                client.Expect("mismatch", HxMessage.METHOD_STATUS_ACK);
+                client.Expect("mismatch", HxMessage.METHOD_STATUS_FAILED);
             }
         }
 
@@ -129,6 +134,9 @@ namespace RalvaVio.Tests
                 Assert.False(string.IsNullOrEmpty((string)error["error_text"]));
                 Assert.Equal(7, (int)error["data"]["error_possible_treatment"]);
                 Assert.Equal(0, (int)error["dealwithtype"]);
+                client.Send(new { message_id = "between", message_type = 2, method = "GetState" });
+                client.Expect("between", HxMessage.METHOD_STATUS_ACK);
+                client.Expect("between", HxMessage.METHOD_STATUS_COMPLETED);
                 client.Send(Troubleshoot("busy", HxTroubleShoot.TS_Abort));
                 client.Expect("busy", HxMessage.METHOD_STATUS_FAILED);
                 client.Expect("first", HxMessage.METHOD_STATUS_COMPLETED);
@@ -158,12 +166,19 @@ namespace RalvaVio.Tests
         }
 
         [Fact]
-        public void Troubleshoot_OfAnotherIdACodeNotPermittedOrAnEndedTask_IsNotApplied()
+        public async Task Troubleshoot_OfAnotherIdACodeNotPermittedOrAnEndedTask_IsNotApplied()
         {
             HxTroubleShoot handler = new HxTroubleShoot();
             handler.Error(Message(new { message_id = "permits" }), "EC-01-001", HxTroubleShoot.TS_Retry, "busy", 0);
             Assert.True(handler.MatchTSCode(HxTroubleShoot.TS_Retry));
             Assert.False(handler.MatchTSCode(HxTroubleShoot.TS_Ignore | HxTroubleShoot.TS_Abort));
+            handler.RetryTrigger += () => { };
+            handler.Reply(HxTroubleShoot.TS_Retry);
+            handler.Error(Message(new { message_id = "permits" }), "EC-01-001", HxTroubleShoot.TS_Retry, "busy again", 0);
+            Task wait = Task.Run(handler.Wait);
+            Assert.NotSame(wait, await Task.WhenAny(wait, Task.Delay(1000)));
+            handler.Reply(HxTroubleShoot.TS_Retry);
+            Assert.Same(wait, await Task.WhenAny(wait, Task.Delay(2000)));
 
             using (Client client = new Client())
             {
@@ -272,6 +287,17 @@ namespace RalvaVio.Tests
                     if ((string)reply["message_id"] == id)
                         return reply;
                 }
+            }
+
+            /// <summary>
+            /// When the service closes the connection, after reading every reply before that.
+            /// </summary>
+            public DateTime Closed()
+            {
+                while (ReadLine() != null)
+                {
+                }
+                return DateTime.UtcNow;
             }
 
             public JObject Expect(string id, int status)

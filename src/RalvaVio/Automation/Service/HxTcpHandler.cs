@@ -1,6 +1,7 @@
 using Sodao.FastSocket.Server.Messaging;
 using Sodao.FastSocket.SocketBase;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
@@ -45,9 +46,8 @@ namespace RalvaVio.Automation.Service
         {
             if (m_mainConnection.Count > 0)
             {
-                // Discard removes from the dictionary being enumerated, so the loop throws after
-                // the first removal; the empty catch swallows that, leaving remaining stale
-                // connections for the next tick.
+                // The dictionary is concurrent, so Discard may remove while the loop enumerates and
+                // every stale connection is dropped in the same tick.
                 try
                 {
                     foreach (KeyValuePair<long, IConnection> kv in m_mainConnection)
@@ -61,8 +61,9 @@ namespace RalvaVio.Automation.Service
                         }
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    LogConstant.logger.Print("[CheckConnectAlive][Exception]" + ex.ToString());
                 }
             }
         }
@@ -93,7 +94,7 @@ namespace RalvaVio.Automation.Service
         /// </summary>
         public void Hold(IConnection connection)
         {
-            m_mainConnection.Add(connection.ConnectionID, connection);
+            ((IDictionary<long, IConnection>)m_mainConnection).Add(connection.ConnectionID, connection);
             m_mainConnection[connection.ConnectionID].BeginReceive();
         }
 
@@ -117,7 +118,8 @@ namespace RalvaVio.Automation.Service
             fs.Close();
         }
 
-        private Dictionary<long, IConnection> m_mainConnection = new Dictionary<long, IConnection>();
+        // Used by the accept, receive and timer threads
+        private ConcurrentDictionary<long, IConnection> m_mainConnection = new ConcurrentDictionary<long, IConnection>();
         private System.Timers.Timer timer = new System.Timers.Timer();
         private string appPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
@@ -128,10 +130,11 @@ namespace RalvaVio.Automation.Service
         /// </summary>
         public void Discard(long id)
         {
-            m_mainConnection[id].BeginDisconnect(null);
-            while (m_mainConnection[id].Active)
+            IConnection connection = m_mainConnection[id];
+            connection.BeginDisconnect(null);
+            while (connection.Active)
                 System.Threading.Thread.Sleep(200);
-            m_mainConnection.Remove(id);
+            m_mainConnection.TryRemove(id, out connection);
         }
 
         public static bool Empty()

@@ -80,6 +80,8 @@ namespace RalvaVio.Automation.Service
 
                 if (HxMessage.MESSAGE_TYPE_HEARTBEAT == message.MessageType)
                 {
+                    if(!String.IsNullOrEmpty(hbLogs) && hbLogs == "true")
+                        LogConstant.logger.Print($"[Socket][Instruction][{message.MessageID}]收到来自{connection.RemoteEndPoint}的心跳包: {message.OriginJSON}");
                     HxTcpHandler.ReplyHeartBeatMessage(message, connection.LocalEndPoint.Port);
                     // A heartbeat after a disconnect counts as a reconnect and re-signals the
                     // dispatcher.
@@ -92,15 +94,7 @@ namespace RalvaVio.Automation.Service
                 }
                 else 
                 {
-                    // Always false here, since heartbeats take the first branch; every
-                    // non-heartbeat message is logged unconditionally.
-                    if(HxMessage.MESSAGE_TYPE_HEARTBEAT == message.MessageType)
-                    {
-                        if(!String.IsNullOrEmpty(hbLogs) && hbLogs == "true")
-                            LogConstant.logger.Print($"[Socket][Instruction][{message.MessageID}]收到来自{connection.RemoteEndPoint}的心跳包: {message.OriginJSON}");
-                    }
-                    else
-                        LogConstant.logger.Print($"[Socket][Instruction][{message.MessageID}]收到来自{connection.RemoteEndPoint}指令消息: {message.OriginJSON}");
+                    LogConstant.logger.Print($"[Socket][Instruction][{message.MessageID}]收到来自{connection.RemoteEndPoint}指令消息: {message.OriginJSON}");
                     m_msgDispatch.Parse(message);
                 }
             }

@@ -42,6 +42,8 @@ namespace RalvaVio.Automation.Service.Instruction
             p_Troubleshoot = TroubleshootPossibility;
             str_Message = MsgText;
             this.nDealwithtype = nDealwithtype;
+            // A new error waits for a new reply
+            r_Troubleshoot = -1;
 
             JObject data = JObject.FromObject(new { error_code = str_errCode,
                 error_text = str_Message,
@@ -77,8 +79,7 @@ namespace RalvaVio.Automation.Service.Instruction
         public void Wait()
         {
             b_onWaiting = true;
-            // r_Troubleshoot starts at -1 and is never reset, so after the first reply later waits
-            // return at once.
+            // r_Troubleshoot is -1 from the latest Error until the client's reply to it.
             while(r_Troubleshoot<0)
             {
                 Thread.Sleep(500);

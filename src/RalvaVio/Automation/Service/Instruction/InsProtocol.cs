@@ -13,6 +13,8 @@ namespace RalvaVio.Automation.Service.Instruction
     public class InsProtocol
     {
         IRuntime m_runtime;
+        // Guards the runtime's errorHandle and abortHandle, which tasks add to and remove from
+        private readonly object m_handleLock = new object();
 
         public InsProtocol()
         {
@@ -73,8 +75,11 @@ namespace RalvaVio.Automation.Service.Instruction
             tIns.ErrorHandler.RetryTrigger += m_runtime.ReplyRetry;
             tIns.ErrorHandler.IgnoreTrigger += m_runtime.ReplyIgnore;
 
-            m_runtime.errorHandle += tIns.OnTaskError;
-            m_runtime.abortHandle += tIns.OnTaskAbort;
+            lock (m_handleLock)
+            {
+                m_runtime.errorHandle += tIns.OnTaskError;
+                m_runtime.abortHandle += tIns.OnTaskAbort;
+            }
             TaskInstruction instruction = tIns;
             string methodName = tIns.InsName;
 
@@ -103,20 +108,30 @@ namespace RalvaVio.Automation.Service.Instruction
                 }
                 catch (Exception ex)
                 {
-                    LogConstant.logger.Print("Catch expeption Method=" + methodName + " ---- ex.InnerException.Message");
-                    abortCallback(instruction, "EC_000_UNKNOWN", ex.InnerException.Message);
+                    Exception error = ex.InnerException ?? ex;
+                    LogConstant.logger.Print("Catch expeption Method=" + methodName + " ---- " + error.Message);
+                    abortCallback(instruction, "EC_000_UNKNOWN", error.Message);
                     m_runtime.Dispose();
+                }
+                finally
+                {
+                    lock (m_handleLock)
+                    {
+                        m_runtime.errorHandle -= instruction.OnTaskError;
+                        m_runtime.abortHandle -= instruction.OnTaskAbort;
+                    }
                 }
             });
 
             task.ContinueWith(r =>
             {
-                LogConstant.logger.Print("Task 错误结束 Method=" + methodName + " ---- task.Exception.InnerException.InnerException.Message");
-                abortCallback(instruction, "EC_000_UNKNOWN", task.Exception.InnerException.InnerException.Message);
+                Exception error = task.Exception.InnerException.InnerException ?? task.Exception.InnerException;
+                LogConstant.logger.Print("Task 错误结束 Method=" + methodName + " ---- " + error.Message);
+                abortCallback(instruction, "EC_000_UNKNOWN", error.Message);
             }, TaskContinuationOptions.OnlyOnFaulted);
 
-            task.Start();
             tIns.Execute();
+            task.Start();
         }
 
         public JObject Query(QueryInstruction qIns)
@@ -124,6 +139,8 @@ namespace RalvaVio.Automation.Service.Instruction
             HxMessage Obj = qIns.Message;
 
             MethodInfo method = m_runtime.GetType().GetMethod(qIns.InsName);
+            if (method == null)
+                throw new UndefinedInstructionException("执行方法不存在:" + qIns.InsName);
             JObject data = (JObject)method.Invoke(m_runtime, new object[] { Obj });
 
 

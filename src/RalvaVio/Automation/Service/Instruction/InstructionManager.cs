@@ -66,7 +66,9 @@ namespace RalvaVio.Automation.Service.Instruction
 
             // Passes tIns by reference, so the protocol may replace the caller's reference.
             insProtocol.AsyncTask(ref tIns, new OnTaskFinishDelegate(OnTaskFinish), new OnTaskAbortDelegate(OnTaskAbort));
-            t_Instrction = tIns;
+            // Queries also come here; only a task is the one that troubleshoot replies treat
+            if (tIns.Type == HxInstruction.INSTYPE_Task)
+                t_Instrction = tIns;
         }
 
         public void Add(QueryInstruction qIns)
