@@ -134,7 +134,7 @@ namespace RalvaVio.Automation.Service
             connection.BeginDisconnect(null);
             while (connection.Active)
                 System.Threading.Thread.Sleep(200);
-            m_mainConnection.TryRemove(id, out connection);
+            m_mainConnection.TryRemove(id, out _);
         }
 
         public static bool Empty()
