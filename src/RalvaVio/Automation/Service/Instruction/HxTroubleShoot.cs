@@ -137,9 +137,7 @@ namespace RalvaVio.Automation.Service.Instruction
                 var delegates = IgnoreTrigger.GetInvocationList();
                 foreach (var del in delegates)
                 {
-                    var methodInfo = del.GetType().GetProperty("Method").GetValue(del, null);
-                    var methodName = (string)methodInfo.GetType().GetProperty("Name").GetValue(methodInfo, null);
-                    Console.WriteLine(methodName);
+                    Console.WriteLine(del.Method.Name);
                     this.IgnoreTrigger -= del as TroubleShootDelegate;
                 }
             }
@@ -150,9 +148,7 @@ namespace RalvaVio.Automation.Service.Instruction
                 var delegates = RetryTrigger.GetInvocationList();
                 foreach (var del in delegates)
                 {
-                    var methodInfo = del.GetType().GetProperty("Method").GetValue(del, null);
-                    var methodName = (string)methodInfo.GetType().GetProperty("Name").GetValue(methodInfo, null);
-                    Console.WriteLine(methodName);
+                    Console.WriteLine(del.Method.Name);
                     this.RetryTrigger -= del as TroubleShootDelegate;
                 }
             }
@@ -162,9 +158,7 @@ namespace RalvaVio.Automation.Service.Instruction
                 var delegates = AbortTrigger.GetInvocationList();
                 foreach (var del in delegates)
                 {
-                    var methodInfo = del.GetType().GetProperty("Method").GetValue(del, null);
-                    var methodName = (string)methodInfo.GetType().GetProperty("Name").GetValue(methodInfo, null);
-                    Console.WriteLine(methodName);
+                    Console.WriteLine(del.Method.Name);
                     this.AbortTrigger -= del as TroubleShootDelegate;
                 }
             }
