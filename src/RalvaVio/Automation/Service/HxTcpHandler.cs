@@ -8,6 +8,7 @@ using System.IO;
 using System.Reflection;
 using System.Timers;
 using RalvaVio.Automation.Library.HxDriverLib;
+using RalvaVio.Automation.Service.Instruction;
 
 namespace RalvaVio.Automation.Service
 {
@@ -186,10 +187,9 @@ namespace RalvaVio.Automation.Service
         }
 
         /// <summary>
-        /// troubleshoot defaults to 7, the sum of the Ignore, Retry and Abort flags in
-        /// HxTroubleShoot.
+        /// troubleshoot defaults to all of the Ignore, Retry and Abort flags in HxTroubleShoot.
         /// </summary>
-        public static void ReplyFailedMessage(HxMessage message, Newtonsoft.Json.Linq.JObject data, string error_code, string error_text, int dealwithtype = 0, int troubleshoot = 7, int From = 0)
+        public static void ReplyFailedMessage(HxMessage message, Newtonsoft.Json.Linq.JObject data, string error_code, string error_text, int dealwithtype = 0, int troubleshoot = HxTroubleShoot.TS_Ignore | HxTroubleShoot.TS_Retry | HxTroubleShoot.TS_Abort, int From = 0)
         {
             foreach (var p in m_instance.m_mainConnection)
             {
@@ -201,7 +201,7 @@ namespace RalvaVio.Automation.Service
             }
         }
 
-        public static void ReplyErrorMessage(HxMessage message, Newtonsoft.Json.Linq.JObject data, string error_code, string error_text, int dealwithtype = 0, int troubleshoot = 7, int From = 0)
+        public static void ReplyErrorMessage(HxMessage message, Newtonsoft.Json.Linq.JObject data, string error_code, string error_text, int dealwithtype = 0, int troubleshoot = HxTroubleShoot.TS_Ignore | HxTroubleShoot.TS_Retry | HxTroubleShoot.TS_Abort, int From = 0)
         {
             foreach (var p in m_instance.m_mainConnection)
             {
