@@ -57,7 +57,7 @@ namespace RalvaVio.Automation.Service.Instruction
             }
         }
 
-        TaskInstruction t_Instrction = null;
+        TaskInstruction t_Instruction = null;
 
         public void Add(TaskInstruction tIns)
         {
@@ -68,7 +68,7 @@ namespace RalvaVio.Automation.Service.Instruction
             insProtocol.AsyncTask(ref tIns, new OnTaskFinishDelegate(OnTaskFinish), new OnTaskAbortDelegate(OnTaskAbort));
             // Queries also come here; only a task is the one that troubleshoot replies treat
             if (tIns.Type == HxInstruction.INSTYPE_Task)
-                t_Instrction = tIns;
+                t_Instruction = tIns;
         }
 
         public void Add(QueryInstruction qIns)
@@ -84,22 +84,22 @@ namespace RalvaVio.Automation.Service.Instruction
         /// </summary>
         public void Add(TroubleshootInstruction tsIns)
         {
-            if(t_Instrction == null)
+            if(t_Instruction == null)
             {
                 LogConstant.logger.Print("没有前置错误可以处理");
-            }else if(t_Instrction.Status != TaskInstruction.TASKSTAT_InProgress)
+            }else if(t_Instruction.Status != TaskInstruction.TASKSTAT_InProgress)
             {
-                LogConstant.logger.Print($"任务状态不符合错误处理要求，当前状态为:{t_Instrction.Status}");
-            }else if(!tsIns.InsId.Equals(t_Instrction.InsId))
+                LogConstant.logger.Print($"任务状态不符合错误处理要求，当前状态为:{t_Instruction.Status}");
+            }else if(!tsIns.InsId.Equals(t_Instruction.InsId))
             {
-                LogConstant.logger.Print($"任务ID不一致，当前需要处理的任务ID为:{t_Instrction.InsId}");
-            }else if(!(t_Instrction.ErrorHandler.MatchTSCode(tsIns.TSCode)))
+                LogConstant.logger.Print($"任务ID不一致，当前需要处理的任务ID为:{t_Instruction.InsId}");
+            }else if(!(t_Instruction.ErrorHandler.MatchTSCode(tsIns.TSCode)))
             {
                 LogConstant.logger.Print($"错误处理方式{tsIns.TSCode}不符合要求");
             }else
             {
                 LogConstant.logger.Print($"开始处理错误，TS Code={tsIns.TSCode}");
-                t_Instrction.ErrorHandler.ReplyAsync(tsIns.TSCode);
+                t_Instruction.ErrorHandler.ReplyAsync(tsIns.TSCode);
             }
         }
 
