@@ -45,13 +45,13 @@ namespace RalvaVio.Automation.Service
         /// </summary>
         private void CheckConnectAlive(int timeout)
         {
-            if (m_mainConnection.Count > 0)
+            if (m_connections.Count > 0)
             {
                 // The dictionary is concurrent, so Discard may remove while the loop enumerates and
                 // every stale connection is dropped in the same tick.
                 try
                 {
-                    foreach (KeyValuePair<long, IConnection> kv in m_mainConnection)
+                    foreach (KeyValuePair<long, IConnection> kv in m_connections)
                     {
                         if ((DateTime.UtcNow - kv.Value.LatestActiveTime).TotalSeconds > timeout)
                         {
@@ -83,11 +83,11 @@ namespace RalvaVio.Automation.Service
         public bool isConnected { get; set; }
         public bool Contains(long ConnectionID)
         {
-            return m_mainConnection.ContainsKey(ConnectionID);
+            return m_connections.ContainsKey(ConnectionID);
         }
         public string Address(long id)
         {
-            return m_mainConnection[id].RemoteEndPoint.ToString();
+            return m_connections[id].RemoteEndPoint.ToString();
         }
         /// <summary>
         /// Throws ArgumentException if the same ConnectionID is held twice; receiving starts only
@@ -95,8 +95,8 @@ namespace RalvaVio.Automation.Service
         /// </summary>
         public void Hold(IConnection connection)
         {
-            ((IDictionary<long, IConnection>)m_mainConnection).Add(connection.ConnectionID, connection);
-            m_mainConnection[connection.ConnectionID].BeginReceive();
+            ((IDictionary<long, IConnection>)m_connections).Add(connection.ConnectionID, connection);
+            m_connections[connection.ConnectionID].BeginReceive();
         }
 
 
@@ -107,7 +107,7 @@ namespace RalvaVio.Automation.Service
         private void UpdateLocalCache()
         {
             string lines = string.Empty;
-            foreach (var conn in m_mainConnection.Values)
+            foreach (var conn in m_connections.Values)
             {
                 lines += conn.RemoteEndPoint?.ToString() + "\r\n";
             }
@@ -120,7 +120,7 @@ namespace RalvaVio.Automation.Service
         }
 
         // Used by the accept, receive and timer threads
-        private ConcurrentDictionary<long, IConnection> m_mainConnection = new ConcurrentDictionary<long, IConnection>();
+        private ConcurrentDictionary<long, IConnection> m_connections = new ConcurrentDictionary<long, IConnection>();
         private System.Timers.Timer timer = new System.Timers.Timer();
         private string appPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
@@ -131,16 +131,16 @@ namespace RalvaVio.Automation.Service
         /// </summary>
         public void Discard(long id)
         {
-            IConnection connection = m_mainConnection[id];
+            IConnection connection = m_connections[id];
             connection.BeginDisconnect(null);
             while (connection.Active)
                 System.Threading.Thread.Sleep(200);
-            m_mainConnection.TryRemove(id, out _);
+            m_connections.TryRemove(id, out _);
         }
 
         public static bool Empty()
         {
-            return m_instance.m_mainConnection.Count == 0;
+            return m_instance.m_connections.Count == 0;
         }
 
         /// <summary>
@@ -149,7 +149,7 @@ namespace RalvaVio.Automation.Service
         public static void ReplyHeartBeatMessage(HxMessage message, int From = 0, int simulate = 0)
         {
             message.Connected = simulate;
-            foreach (var p in m_instance.m_mainConnection)
+            foreach (var p in m_instance.m_connections)
                 if (From == 0 || From.Equals(p.Value.LocalEndPoint.Port))
                     message.Heartbeat(p.Value);
 
@@ -157,14 +157,14 @@ namespace RalvaVio.Automation.Service
 
         public static void ReplyHeartBeatGWMessage(HxMessage message, int From = 0)
         {
-            foreach (var p in m_instance.m_mainConnection)
+            foreach (var p in m_instance.m_connections)
                 if (From == 0 || From.Equals(p.Value.LocalEndPoint.Port))
                     message.HeartbeatGW(p.Value);
         }
 
         public static void ReplyAckMessage(HxMessage message, int From = 0)
         {
-            foreach (var p in m_instance.m_mainConnection)
+            foreach (var p in m_instance.m_connections)
             {
                 if (From == 0 || From == p.Value.LocalEndPoint.Port)
                 {
@@ -176,7 +176,7 @@ namespace RalvaVio.Automation.Service
 
         public static void ReplyFinishMessage(HxMessage message, Newtonsoft.Json.Linq.JObject data, int From = 0)
         {
-            foreach (var p in m_instance.m_mainConnection)
+            foreach (var p in m_instance.m_connections)
             {
                 if (From == 0 || From == p.Value.LocalEndPoint.Port)
                 {
@@ -191,7 +191,7 @@ namespace RalvaVio.Automation.Service
         /// </summary>
         public static void ReplyFailedMessage(HxMessage message, Newtonsoft.Json.Linq.JObject data, string error_code, string error_text, int dealwithtype = 0, int troubleshoot = HxTroubleShoot.TS_Ignore | HxTroubleShoot.TS_Retry | HxTroubleShoot.TS_Abort, int From = 0)
         {
-            foreach (var p in m_instance.m_mainConnection)
+            foreach (var p in m_instance.m_connections)
             {
                 if (From == 0 || From == p.Value.LocalEndPoint.Port)
                 {
@@ -203,7 +203,7 @@ namespace RalvaVio.Automation.Service
 
         public static void ReplyErrorMessage(HxMessage message, Newtonsoft.Json.Linq.JObject data, string error_code, string error_text, int dealwithtype = 0, int troubleshoot = HxTroubleShoot.TS_Ignore | HxTroubleShoot.TS_Retry | HxTroubleShoot.TS_Abort, int From = 0)
         {
-            foreach (var p in m_instance.m_mainConnection)
+            foreach (var p in m_instance.m_connections)
             {
                 if (From == 0 || From == p.Value.LocalEndPoint.Port)
                 {

@@ -16,7 +16,7 @@ namespace RalvaVio.Automation.Service
     /// </summary>
     public class TeltaVio : AbsSocketService<HxMessage>
     {
-        private HxTcpHandler m_mainTcpListener = HxTcpHandler.GetInstance();
+        private HxTcpHandler m_tcpHandler = HxTcpHandler.GetInstance();
         private IMessageDispatch m_msgDispatch = MessageDispatch.GetInstance();
         private string hbLogs = "false";
         private bool isConnected = false;
@@ -34,7 +34,7 @@ namespace RalvaVio.Automation.Service
             LogConstant.logger.Print("[Socket][Connection]检测到来自" + connection.RemoteEndPoint.ToString() + "的远程连接");
             try
             {
-                m_mainTcpListener.Hold(connection);
+                m_tcpHandler.Hold(connection);
                 LogConstant.logger.Print("[Socket][Connection]已连接" + connection.RemoteEndPoint.Address?.ToString());
                 m_msgDispatch.OnConnect(true);
                 isConnected = true;
@@ -52,10 +52,10 @@ namespace RalvaVio.Automation.Service
             {
                 // Connections already removed by the idle check are skipped here, so
                 // OnConnect(false) is sent only for connections still held.
-                if (m_mainTcpListener.Contains(connection.ConnectionID))
+                if (m_tcpHandler.Contains(connection.ConnectionID))
                 {
                     LogConstant.logger.Print("[Socket][Connection]即将断开连接: " + connection.RemoteEndPoint.ToString() + " ConnectionID = " + connection.ConnectionID.ToString());
-                    m_mainTcpListener.Discard(connection.ConnectionID);
+                    m_tcpHandler.Discard(connection.ConnectionID);
                     LogConstant.logger.Print("[Socket][Connection]已断开与" + connection.RemoteEndPoint.ToString() + "的远程连接");
                     m_msgDispatch.OnConnect(false);
                     isConnected = false;
