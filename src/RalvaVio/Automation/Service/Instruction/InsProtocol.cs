@@ -47,8 +47,7 @@ namespace RalvaVio.Automation.Service.Instruction
             else
                 runtimetype = ConfigurationManager.AppSettings.Get("Runtime");
 
-            Type runtimeType = Type.GetType(runtimetype);
-            m_runtime = (IRuntime)Activator.CreateInstance(runtimeType);
+            m_runtime = (IRuntime)Activator.CreateInstance(Type.GetType(runtimetype));
         }
 
         public void DestroyRuntime()
@@ -136,15 +135,10 @@ namespace RalvaVio.Automation.Service.Instruction
 
         public JObject Query(QueryInstruction qIns)
         {
-            HxMessage Obj = qIns.Message;
-
             MethodInfo method = m_runtime.GetType().GetMethod(qIns.InsName);
             if (method == null)
                 throw new UndefinedInstructionException("执行方法不存在:" + qIns.InsName);
-            JObject data = (JObject)method.Invoke(m_runtime, new object[] { Obj });
-
-
-            return data;
+            return (JObject)method.Invoke(m_runtime, new object[] { qIns.Message });
         }
     }
 }

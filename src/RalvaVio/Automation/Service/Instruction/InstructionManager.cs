@@ -61,8 +61,7 @@ namespace RalvaVio.Automation.Service.Instruction
 
         public void Add(TaskInstruction tIns)
         {
-            string output = string.Format("收到指令:{0},{1}", tIns.InsName, tIns.InsId);
-            LogConstant.logger.Print(output);
+            LogConstant.logger.Print(string.Format("收到指令:{0},{1}", tIns.InsName, tIns.InsId));
 
             // Passes tIns by reference, so the protocol may replace the caller's reference.
             insProtocol.AsyncTask(ref tIns, new OnTaskFinishDelegate(OnTaskFinish), new OnTaskAbortDelegate(OnTaskAbort));
